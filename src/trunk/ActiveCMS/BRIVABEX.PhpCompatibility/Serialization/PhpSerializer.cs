@@ -51,13 +51,13 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 				if (pair.Key.GetType() == typeof(Int32))
 					content += "i:" + pair.Key + ";";
 				else if (pair.Key.GetType() == typeof(String))
-					content += "s:" + (pair.Key.ToString()).Length + ":\"" + (pair.Key).ToString() + "\";";
+					content += "s:" + enc.GetByteCount(pair.Key.ToString()) + ":\"" + (pair.Key).ToString() + "\";";
 				if (pair.Value.GetType() == typeof(Hashtable))
 					ParseHashtable((pair.Value as Hashtable), ref content, encodeStringValues, enc);
 				else if (pair.Value.GetType() == typeof(String))
 				{
 					String value = encodeStringValues ? Convert.ToBase64String(enc.GetBytes(pair.Value.ToString().ToCharArray())) : pair.Value.ToString();
-					content += "s:" + value.Length + ":\"" + value + "\";";
+					content += "s:" + enc.GetByteCount(value) + ":\"" + value + "\";";
 				}
 			}
 			content += "}";
@@ -131,6 +131,7 @@ namespace BRIVABEX.PhpCompatibility.Serialization
             }
             catch
             {
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 enc = Encoding.GetEncoding("windows-1255");
                 result = enc.GetString(bytes);
             }
