@@ -24,15 +24,28 @@ namespace BRIVABEX.PhpCompatibility.Tests
 			Hashtable data = new Hashtable();
 			data["n"] = inner;
 			Assert.Equal("a:1:{s:1:\"n\";a:1:{i:3;s:0:\"\";}}", new PhpSerializer().Serialize(data, false));
+			Hashtable values = new Hashtable();
+			values[0] = 5;
+			values[1] = 1.5;
+			values[2] = true;
+			values[3] = null;
+			String serialized = new PhpSerializer().Serialize(values, false);
+			Assert.Equal("a:4:{".Length + "i:0;i:5;i:1;d:1.5;i:2;b:1;i:3;N;}".Length, serialized.Length);
+			foreach (String pair in new String[] { "i:0;i:5;", "i:1;d:1.5;", "i:2;b:1;", "i:3;N;" })
+				Assert.Contains(pair, serialized);
 		}
 
 		[Fact]
 		public void UnserializeReadsPhpArray()
 		{
-			Hashtable result = new PhpSerializer().Unserialize("a:2:{i:0;s:5:\"hello\";s:3:\"key\";i:7;}", false);
-			Assert.Equal(2, result.Count);
+			PhpSerializer serializer = new PhpSerializer();
+			Hashtable result = serializer.Unserialize("a:3:{i:0;s:5:\"hello\";s:3:\"key\";i:7;s:3:\"k;\"\";s:5:\"ש;\"b\";}", false);
+			Assert.Equal(3, result.Count);
 			Assert.Equal("hello", result[0]);
 			Assert.Equal(7, result["key"]);
+			Assert.Equal("ש;\"b", result["k;\""]);
+			Assert.Single(serializer.Unserialize("a:1:{i:1;s:1:\"x\";}", false));
+			Assert.Equal(3, result.Count);
 		}
 
 		[Fact]

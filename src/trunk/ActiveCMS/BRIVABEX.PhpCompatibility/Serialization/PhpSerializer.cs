@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Text;
 
 namespace BRIVABEX.PhpCompatibility.Serialization
@@ -20,6 +21,7 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 			int startPosition = 0;
 			if (serializedData.Length > 0 && serializedData[startPosition] == 'a')
 			{
+				storage = new Hashtable();
 				ParseArrayNode(serializedData, ref startPosition, serializedData.IndexOf('{'), storage, innerEncoding);
 				return storage;
 			}
@@ -52,13 +54,21 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 					content += "i:" + pair.Key + ";";
 				else if (pair.Key.GetType() == typeof(String))
 					content += "s:" + enc.GetByteCount(pair.Key.ToString()) + ":\"" + (pair.Key).ToString() + "\";";
-				if (pair.Value.GetType() == typeof(Hashtable))
+				if (pair.Value == null)
+					content += "N;";
+				else if (pair.Value.GetType() == typeof(Hashtable))
 					ParseHashtable((pair.Value as Hashtable), ref content, encodeStringValues, enc);
 				else if (pair.Value.GetType() == typeof(String))
 				{
 					String value = encodeStringValues ? Convert.ToBase64String(enc.GetBytes(pair.Value.ToString().ToCharArray())) : pair.Value.ToString();
 					content += "s:" + enc.GetByteCount(value) + ":\"" + value + "\";";
 				}
+				else if (pair.Value.GetType() == typeof(Int32))
+					content += "i:" + pair.Value + ";";
+				else if (pair.Value.GetType() == typeof(Double))
+					content += "d:" + ((Double)pair.Value).ToString("R", CultureInfo.InvariantCulture) + ";";
+				else if (pair.Value.GetType() == typeof(Boolean))
+					content += "b:" + ((Boolean)pair.Value ? 1 : 0) + ";";
 			}
 			content += "}";
 		}
@@ -78,6 +88,7 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 				}
 				else if (serializedData[startPosition] == 's')
 				{
+					nextNodeEndPosition = GetStringNodeEnd(serializedData, startPosition, enc);
 					baseKey = GetStringValue(serializedData.Substring(startPosition, nextNodeEndPosition - startPosition), false, enc);
 				}
 				startPosition = nextNodeEndPosition + 1;
@@ -95,6 +106,7 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 				else if (serializedData[startPosition] == 's')
 				{
 					// check if base64 encoded
+					nextNodeEndPosition = GetStringNodeEnd(serializedData, startPosition, enc);
 					storage[baseKey] = GetStringValue(serializedData.Substring(startPosition, nextNodeEndPosition - startPosition), true, enc);
 					startPosition = nextNodeEndPosition + 1;
 				}
@@ -112,6 +124,16 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 		{
 			string[] suspectArray = parseString.Split(':');
 			return Convert.ToInt32(suspectArray[1]);
+		}
+
+		private int GetStringNodeEnd(string serializedData, int startPosition, Encoding enc)
+		{
+			// the length is in bytes: the string ends after that many bytes, whatever it holds
+			enc = enc == null ? new UTF8Encoding() : enc;
+			int quotePosition = serializedData.IndexOf(':', startPosition + 2) + 1;
+			int byteLength = Convert.ToInt32(serializedData.Substring(startPosition + 2, quotePosition - startPosition - 3));
+			byte[] bytes = enc.GetBytes(serializedData.Substring(quotePosition + 1, Math.Min(byteLength, serializedData.Length - quotePosition - 1)));
+			return quotePosition + 2 + enc.GetString(bytes, 0, byteLength).Length;
 		}
 
 		private int GetIntegerValue(string parseString)
@@ -140,7 +162,7 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 
         private string GetStringValue(string parseString, bool isValue, Encoding enc)
 		{
-			string[] suspectArray = parseString.Split('"');
+			string[] suspectArray = parseString.Substring(0, parseString.Length - 1).Split(new char[] { '"' }, 2);
             return base64Encoded && isValue && suspectArray[1] != "" ?
                 enc == null || enc is UTF8Encoding ?
                 ConvertToProperEncoding(Convert.FromBase64String(suspectArray[1]))
