@@ -131,7 +131,7 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 			// the length is in bytes: the string ends after that many bytes, whatever it holds
 			enc = enc == null ? new UTF8Encoding() : enc;
 			int quotePosition = serializedData.IndexOf(':', startPosition + 2) + 1;
-			int byteLength = Convert.ToInt32(serializedData.Substring(startPosition + 2, quotePosition - startPosition - 3));
+			int byteLength = GetIntegerValue(serializedData.Substring(startPosition, quotePosition - startPosition));
 			byte[] bytes = enc.GetBytes(serializedData.Substring(quotePosition + 1, Math.Min(byteLength, serializedData.Length - quotePosition - 1)));
 			return quotePosition + 2 + enc.GetString(bytes, 0, byteLength).Length;
 		}
