@@ -122,8 +122,8 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 
 		private int GetArrayLength(string parseString)
 		{
-			string[] suspectArray = parseString.Split(':');
-			return Convert.ToInt32(suspectArray[1]);
+			string[] parts = parseString.Split(':');
+			return Convert.ToInt32(parts[1]);
 		}
 
 		private int GetStringNodeEnd(string serializedData, int startPosition, Encoding enc)
@@ -138,8 +138,8 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 
 		private int GetIntegerValue(string parseString)
 		{
-			string[] suspectArray = parseString.Split(':');
-			return Convert.ToInt32(suspectArray[1]);
+			string[] parts = parseString.Split(':');
+			return Convert.ToInt32(parts[1]);
 		}
 
         private string ConvertToProperEncoding(byte[] bytes)
@@ -162,11 +162,11 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 
         private string GetStringValue(string parseString, bool isValue, Encoding enc)
 		{
-			string[] suspectArray = parseString.Substring(0, parseString.Length - 1).Split(new char[] { '"' }, 2);
-            return base64Encoded && isValue && suspectArray[1] != "" ?
+			string[] parts = parseString.Substring(0, parseString.Length - 1).Split(new char[] { '"' }, 2);
+            return base64Encoded && isValue && parts[1] != "" ?
                 enc == null || enc is UTF8Encoding ?
-                ConvertToProperEncoding(Convert.FromBase64String(suspectArray[1]))
-                    : enc.GetString(Convert.FromBase64String(suspectArray[1])) : suspectArray[1];
+                ConvertToProperEncoding(Convert.FromBase64String(parts[1]))
+                    : enc.GetString(Convert.FromBase64String(parts[1])) : parts[1];
         }
 	}
 }
