@@ -53,14 +53,14 @@ namespace BRIVABEX.PhpCompatibility.Serialization
 				if (pair.Key.GetType() == typeof(Int32))
 					content += "i:" + pair.Key + ";";
 				else if (pair.Key.GetType() == typeof(String))
-					content += "s:" + enc.GetByteCount(pair.Key.ToString()) + ":\"" + (pair.Key).ToString() + "\";";
+					content += "s:" + enc.GetByteCount(pair.Key.ToString()) + ":\"" + pair.Key.ToString() + "\";";
 				if (pair.Value == null)
 					content += "N;";
 				else if (pair.Value.GetType() == typeof(Hashtable))
 					ParseHashtable((pair.Value as Hashtable), ref content, encodeStringValues, enc);
 				else if (pair.Value.GetType() == typeof(String))
 				{
-					String value = encodeStringValues ? Convert.ToBase64String(enc.GetBytes(pair.Value.ToString().ToCharArray())) : pair.Value.ToString();
+					String value = encodeStringValues ? Convert.ToBase64String(enc.GetBytes(pair.Value.ToString())) : pair.Value.ToString();
 					content += "s:" + enc.GetByteCount(value) + ":\"" + value + "\";";
 				}
 				else if (pair.Value.GetType() == typeof(Int32))
